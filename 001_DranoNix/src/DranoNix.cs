@@ -423,13 +423,4 @@ namespace DranoNix
             return m.Success ? m.Groups[1].Value.Trim() : (header ?? "").Trim().Trim('"');
         }
     }
-
-    // =====================================================================
-    // OCR results: recognised words with their bounding boxes, grouped in lines.
-    class OcrWord { public string Text; public float X, Y, W, H; }
-    class OcrLine
-    {
-        public List<OcrWord> Words = new List<OcrWord>();
-        public string Text;
-    }
 }

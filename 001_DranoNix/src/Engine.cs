@@ -20,8 +20,8 @@ namespace DranoNix {
         public bool Resending;
 
         // Test hooks: point sending at a local mock instead of the real services.
-        private static readonly string GraphBase = Environment.GetEnvironmentVariable("WOM_TEST_GRAPH") ?? "https://graph.microsoft.com";
-        private static readonly string LoginBase = Environment.GetEnvironmentVariable("WOM_TEST_LOGIN");
+        internal static readonly string GraphBase = Environment.GetEnvironmentVariable("WOM_TEST_GRAPH") ?? "https://graph.microsoft.com";
+        internal static readonly string LoginBase = Environment.GetEnvironmentVariable("WOM_TEST_LOGIN");
 
         public Engine(string dataDir) {
             data = dataDir;

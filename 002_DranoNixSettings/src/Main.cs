@@ -144,7 +144,7 @@ namespace DranoNixSettings
         }
 
         // Replaces (or adds) a whole section, written at the end of the file.
-        public static void SetSection(string section, IEnumerable<KeyValuePair<string, string>> values)
+        public static void SetSection(string section, params KeyValuePair<string, string>[] values)
         {
             var lines = new List<string>();
             bool in_ = false;
