@@ -42,7 +42,7 @@ namespace DranoNix
                     r.S("sentLocal"), r.S("result") + (r.S("error").Length > 0 ? ": " + r.S("error") : string.Empty), r.S("rule"), r.S("hmiSender"), r.S("hmiIp"),
                     r.S("workOrder").Length > 0 ? r.S("workOrder") : (r.S("readOk") == "no" ? "(not readable)" : string.Empty), r.S("subject"), rcpts, r.B("readReceiptRequested") ? "yes" : "no", via, r.S("finalReply"),
                     r.S("imageSha256"), r.S("inboundSha256"), r.S("sentSha256"),
-                    (r.File < v.Files.Count ? v.Files[r.File] : string.Empty) + " line " + r.Line + " " + r.Hash
+                    v.Files[r.File] + " line " + r.Line + " " + r.Hash
                 });
             }
 
