@@ -77,8 +77,12 @@ namespace DranoNix.Tests
                 Run.Wait(() => { try { using (new TcpClient("127.0.0.1", port)) { return true; } } catch { return false; } }, "the service's port");
                 using (TcpClient c = new TcpClient("127.0.0.1", port))
                 using (StreamReader r = new StreamReader(c.GetStream())) { Assert.StartsWith("220 ", r.ReadLine()); }
+                // mono-service takes SIGTERM only once OnStart has returned and it waits for
+                // signals; before that the signal ends it at once.
+                Run.Wait(() => File.Exists(Path.Combine(dir, "Receiver", "status.ini")), "the service's status");
+                System.Threading.Thread.Sleep(2000);
                 Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
-                Run.Wait(() => File.ReadAllText(Path.Combine(dir, "Receiver", "status.ini")).Contains("State=Stopped"), "the service to stop");
+                Run.Wait(() => { try { return File.ReadAllText(Path.Combine(dir, "Receiver", "status.ini")).Contains("State=Stopped"); } catch (IOException) { return false; } }, "the service to stop");
             }
             finally
             {
