@@ -121,7 +121,7 @@ static char *Utf8(const uint16_t *s, uint32_t len)
     return o;
 }
 
-static uint16_t *Utf16z(const uint16_t *s, uint32_t *len) { uint32_t n = 0; while (s[n]) n++; *len = n; return (uint16_t *)s; }
+static uint32_t Len16(const uint16_t *s) { uint32_t n = 0; while (s[n]) n++; return n; }
 
 HRESULT WindowsCreateString(const uint16_t *s, uint32_t len, HStr **out)
 {
@@ -142,6 +142,8 @@ const uint16_t *WindowsGetStringRawBuffer(HStr *h, uint32_t *len)
 
 HRESULT RoInitialize(int type) { (void)type; return S_OK; }
 
+static void Setup(void);
+
 /* ---------- the file stream (shcore) ---------- */
 
 typedef struct { Obj o; char *path; } Stream;
@@ -150,15 +152,14 @@ static void StreamDone(Obj *o) { free(((Stream *)o)->path); }
 
 HRESULT CreateRandomAccessStreamOnFile(const uint16_t *path, int mode, const GUID *riid, Obj **out)
 {
-    uint32_t len;
     (void)mode; (void)riid;
     if (!path || !out) return E_POINTER;
-    Utf16z(path, &len);
-    char *p = Utf8(path, len);
+    Setup();
+    char *p = Utf8(path, Len16(path));
     FILE *f = p ? fopen(p, "rb") : NULL;
     if (!f) { free(p); *out = NULL; return (HRESULT)0x80070002; }    /* file not found */
     fclose(f);
-    Stream *s = (Stream *)New(sizeof(Stream), Vtbl(streamVt, QI), StreamDone);
+    Stream *s = (Stream *)New(sizeof(Stream), streamVt, StreamDone);
     if (!s) { free(p); return E_OUTOFMEMORY; }
     s->path = p;
     *out = &s->o;
@@ -206,13 +207,6 @@ static HRESULT InfoError(Info *i, HRESULT *err) { *err = i->op->err < 0 ? i->op-
 static HRESULT Finished(HRESULT err, Obj *result, Obj **out)
 {
     if (!out) { Rel(result); return E_POINTER; }
-    static int ready;
-    if (!ready)
-    {
-        Vtbl(opVt, OpQI); opVt[8] = (void *)OpGetResults;
-        Vtbl(infoVt, QI); infoVt[6] = (void *)InfoId; infoVt[7] = (void *)InfoStatus; infoVt[8] = (void *)InfoError;
-        ready = 1;
-    }
     Op *op = (Op *)New(sizeof(Op), opVt, OpDone);
     if (!op) { Rel(result); return E_OUTOFMEMORY; }
     op->err = err; op->result = result;
@@ -399,6 +393,9 @@ static void Setup(void)
 {
     static int ready;
     if (ready) return;
+    Vtbl(streamVt, QI);
+    Vtbl(opVt, OpQI); opVt[8] = (void *)OpGetResults;
+    Vtbl(infoVt, QI); infoVt[6] = (void *)InfoId; infoVt[7] = (void *)InfoStatus; infoVt[8] = (void *)InfoError;
     Vtbl(decoderVt, QI); decoderVt[6] = (void *)DecoderGetSoftwareBitmap;
     Vtbl(bitmapVt, QI);
     Vtbl(viewVt, QI); viewVt[6] = (void *)ViewGetAt; viewVt[7] = (void *)ViewSize;
