@@ -56,7 +56,7 @@ namespace DranoNix {
         private static string Sha(byte[] b) { return Ledger.Sha256Hex(b); }
 
         // ------------------- rendering -------------------
-        private static string Html(string s) { return WebUtility.HtmlEncode(s ?? string.Empty); }
+        internal static string Html(string s) { return WebUtility.HtmlEncode(s ?? string.Empty); }
 
         private static System.Drawing.Size ToPng(byte[] bytes, string png, string ocr) {
             using (MemoryStream ms = new MemoryStream(bytes))

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 
 namespace DranoNix
@@ -53,13 +52,13 @@ namespace DranoNix
              .Append("<h1>WO Mailer send report</h1>\r\n")
              .Append("<p>From ").Append(from.ToString("yyyy-MM-dd")).Append(" to ").Append(to.ToString("yyyy-MM-dd"))
              .Append(": ").Append(rows.Count).Append(" e-mail(s), ").Append(sent).Append(" sent, ").Append(failed).Append(" failed.</p>\r\n")
-             .Append("<p").Append(v.Ok ? string.Empty : " class=\"bad\"").Append(">Ledger check: ").Append(Html(check)).Append("</p>\r\n<table>\r\n<tr>");
-            foreach (string c in Columns) { h.Append("<th>").Append(Html(c)).Append("</th>"); }
+             .Append("<p").Append(v.Ok ? string.Empty : " class=\"bad\"").Append(">Ledger check: ").Append(Engine.Html(check)).Append("</p>\r\n<table>\r\n<tr>");
+            foreach (string c in Columns) { h.Append("<th>").Append(Engine.Html(c)).Append("</th>"); }
             h.Append("</tr>\r\n");
             foreach (string[] row in rows)
             {
                 h.Append("<tr>");
-                foreach (string cell in row) { h.Append("<td>").Append(Html(cell)).Append("</td>"); }
+                foreach (string cell in row) { h.Append("<td>").Append(Engine.Html(cell)).Append("</td>"); }
                 h.Append("</tr>\r\n");
             }
             h.Append("</table>\r\n</body></html>\r\n");
@@ -74,8 +73,6 @@ namespace DranoNix
             // The byte order mark tells Excel the file is UTF-8.
             File.WriteAllText(csvFile, csv.ToString(), new UTF8Encoding(true));
         }
-
-        private static string Html(string s) { return WebUtility.HtmlEncode(s ?? string.Empty); }
 
         private static string Csv(string s) { return "\"" + (s ?? string.Empty).Replace("\"", "\"\"") + "\""; }
 
