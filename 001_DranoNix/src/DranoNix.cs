@@ -235,7 +235,7 @@ namespace DranoNix
                     if (Regex.IsMatch(l, @"^\s*" + key + @"\s*=")) { outp.Add(key + "="); outp.Add(key + "Enc=" + b64); }
                     else outp.Add(l);
                 }
-                File.WriteAllLines(ini, outp, Encoding.ASCII);
+                File.WriteAllLines(ini, outp, Encoding.Default);
             }
         }
     }

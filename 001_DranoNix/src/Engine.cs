@@ -400,14 +400,19 @@ namespace DranoNix {
             }
         }
 
-        private static void MoveTo(string path, string dir) {
+        private void MoveTo(string path, string dir) {
             try {
                 string dest = Path.Combine(dir, Path.GetFileName(path));
                 // File.Move throws if the target exists, so an older file with the same name is
                 // deleted first.
                 if (File.Exists(dest)) File.Delete(dest);
                 File.Move(path, dest);
-            } catch { }
+            } catch (Exception ex) {
+                Logger.Write("ERROR", Path.GetFileName(path) + " - could not be moved to " + dir + ": " + ex.Message);
+                // A handled file left where it was would be handled, and sent, again by the next
+                // drain or resend, so it is removed when it cannot go to Processed.
+                if (dir == DoneDir) { try { File.Delete(path); } catch { } }
+            }
         }
 
         // ------------------- queue -------------------

@@ -138,9 +138,8 @@ namespace DranoNixSettings
                 keep.Add("Enabled=" + r.Enabled);
                 foreach (var kv in r.Extra) keep.Add(kv.Key + "=" + kv.Value);
             }
-            // Written as ASCII although read with the system default code page, so characters
-            // outside ASCII become '?' on save.
-            File.WriteAllLines(IniPath, keep, Encoding.ASCII);
+            // Written with the system default code page it was read with, so no character is lost.
+            File.WriteAllLines(IniPath, keep, Encoding.Default);
         }
 
         // Replaces (or adds) a whole section, written at the end of the file.
@@ -160,7 +159,7 @@ namespace DranoNixSettings
             lines.Add("");
             lines.Add("[" + section + "]");
             foreach (var kv in values) lines.Add(kv.Key + "=" + kv.Value);
-            File.WriteAllLines(IniPath, lines, Encoding.ASCII);
+            File.WriteAllLines(IniPath, lines, Encoding.Default);
         }
 
         // Touches ONE setting in one section — never rewrites/reorders the ini.
@@ -194,7 +193,7 @@ namespace DranoNixSettings
                 if (!in_) { lines.Add(""); lines.Add("[" + section + "]"); }
                 lines.Add(key + "=" + value);
             }
-            File.WriteAllLines(IniPath, lines, Encoding.ASCII);
+            File.WriteAllLines(IniPath, lines, Encoding.Default);
         }
 
         public static Dictionary<string, object> RunJson(params string[] args)
@@ -208,6 +207,9 @@ namespace DranoNixSettings
                 };
                 using (var p = Process.Start(psi))
                 {
+                    // Standard error is drained alongside, so a child that fills that pipe cannot
+                    // block while standard output is read.
+                    p.ErrorDataReceived += (s, e) => { }; p.BeginErrorReadLine();
                     string outp = p.StandardOutput.ReadToEnd();
                     // Standard output is read to the end before waiting, so a child that fills the
                     // pipe cannot block; by then it has usually exited and the 30 s wait is a

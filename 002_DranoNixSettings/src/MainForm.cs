@@ -688,7 +688,9 @@ namespace DranoNixSettings
                         if (graph) { string v = cTrack.Checked ? "1" : "0"; if (G("ReadTracking") != v) { App.SetValue("Mail", "ReadTracking", v); g["ReadTracking"] = v; } }
                         string v2 = cRcpt.Checked ? "1" : "0"; if (G("RequestReadReceipt") != v2) { App.SetValue("Mail", "RequestReadReceipt", v2); g["RequestReadReceipt"] = v2; }
                     }
-                    catch (Exception ex) { msg.Text = "Could not save the read-tracking choice: " + ex.Message; }
+                    // Shown in its own message, as the dialog's line is overwritten by the report or
+                    // closes with the dialog.
+                    catch (Exception ex) { Msg("Could not save the read-tracking choice: " + ex.Message); }
                 };
                 ok.Click += (s, e) =>
                 {

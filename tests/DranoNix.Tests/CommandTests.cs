@@ -60,7 +60,7 @@ namespace DranoNix.Tests
         [Fact]
         public void ProtectMovesSecretsIntoEncryptedValuesThatLoadDecrypts()
         {
-            string data = Run.Data("[Mail]\nSmtpPassword=pw-123\nClientSecret=cs-456\n");
+            string data = Run.Data("[Mail]\nFromName=Usine Bâtiment Sud\nSmtpPassword=pw-123\nClientSecret=cs-456\n");
             Assert.Equal(0, Run.Exe("protect --data \"" + data + "\"", out string _));
             string ini = File.ReadAllText(Path.Combine(data, "settings.ini"));
             Assert.DoesNotContain("pw-123", ini);
@@ -69,6 +69,7 @@ namespace DranoNix.Tests
             Cfg c = Cfg.Load(data);
             Assert.Equal("pw-123", c["SmtpPassword"]);
             Assert.Equal("cs-456", c["ClientSecret"]);
+            Assert.Equal("Usine Bâtiment Sud", c["FromName"]);
         }
 
         [Fact]

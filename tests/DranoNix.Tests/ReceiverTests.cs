@@ -30,7 +30,7 @@ namespace DranoNix.Tests
             try
             {
                 using (SmtpClient c = new SmtpClient("127.0.0.1", port)) { c.Send(new MailMessage("oven3@plant.local", "wo@plant.local", "Door alarm", "Door open")); }
-                Run.Wait(() => Run.Ledger(data).Count == 1, "the ledger record");
+                Run.Wait(() => Run.Ledger(data).Count == 1 && Run.Files(data, "Processed").Length == 1, "the ledger record and the processed file");
             }
             finally { Run.Stop(rx); }
             LedgerRecord rec = Run.Ledger(data).Single();
@@ -103,6 +103,23 @@ namespace DranoNix.Tests
             Assert.Single(Run.Files(data, "Processed"));
             Assert.Single(Run.Files(relay, "Queue"));
             Assert.Equal("hMailServer hook", Run.Ledger(data).Single().S("trigger"));
+        }
+
+        [Fact]
+        public void ProcessSendsAQueuedMailOnceEvenWhenItCannotBeMovedToProcessed()
+        {
+            StartRelay();
+            string data = Run.Data(Run.Sent(Run.OvenRule, relayPort));
+            string queued = Path.Combine(data, "Queue", "20261213_100000_1.eml");
+            Directory.CreateDirectory(Path.Combine(data, "Queue"));
+            // A folder of the same name in Processed makes the move fail.
+            Directory.CreateDirectory(Path.Combine(data, "Processed", "20261213_100000_1.eml"));
+            File.WriteAllText(queued, Run.Hmi("press2@plant.local", "Pressure"));
+            File.SetLastWriteTime(queued, DateTime.Now.AddMinutes(-10));
+            Run.Exe("process --data \"" + data + "\"");
+            Run.Exe("process --data \"" + data + "\"");
+            Assert.Single(Run.Files(relay, "Queue"));
+            Assert.False(File.Exists(queued));
         }
 
         [Fact]

@@ -21,11 +21,11 @@ namespace DranoNix.Tests
             App.DataDir = Run.Data("; plant settings\n[Mail]\nFromAddress=wo@plant.local\nWatchSender=old@plant.local\nRecipients=old@office.local\n\n[Route7]\nName=Old\nSender=x@plant.local\n");
             App.SaveIni(new List<RuleRow>
             {
-                new RuleRow { Name = "Oven", Sender = "*@plant.local", Recipients = "a@office.local; b@office.local", ReadWorkOrder = "1" },
+                new RuleRow { Name = "Four à pain", Sender = "*@plant.local", Recipients = "a@office.local; b@office.local", ReadWorkOrder = "1" },
                 new RuleRow { Name = "Rest", Sender = "*@*", Recipients = "c@office.local", Fallback = "1", Enabled = "0" }
             });
             Cfg c = Cfg.Load(App.DataDir);
-            Assert.Equal(new[] { "Oven", "Rest" }, c.Rules.Select(r => r.Name));
+            Assert.Equal(new[] { "Four à pain", "Rest" }, c.Rules.Select(r => r.Name));
             Assert.Equal(new[] { "Route1", "Route2" }, c.Rules.Select(r => r.Section));
             Assert.Equal(new[] { "a@office.local", "b@office.local" }, c.Rules[0].To);
             Assert.True(c.Rules[0].ReadWorkOrder);
@@ -47,12 +47,13 @@ namespace DranoNix.Tests
         [Fact]
         public void ReportDialogsChoicesReachTheMailer()
         {
-            App.DataDir = Run.Data("[Mail]\nSendMethod=graph\n\n[License]\nKey=x\n");
+            App.DataDir = Run.Data("[Mail]\nSendMethod=graph\nFromName=Usine Bâtiment Sud\n\n[License]\nKey=x\n");
             App.SetValue("Mail", "ReadTracking", "0");
             App.SetValue("Mail", "RequestReadReceipt", "1");
             Ini ini = Ini.Load(App.IniPath);
             Assert.Equal("0", ini.Get("Mail", "ReadTracking"));
             Assert.Equal("1", ini.Get("Mail", "RequestReadReceipt"));
+            Assert.Equal("Usine Bâtiment Sud", ini.Get("Mail", "FromName"));
             Assert.Equal(0, ReadCheck.Run(App.DataDir, true, null));
             Assert.Contains("switched off", ReadCheck.LastNote);
         }
