@@ -18,7 +18,7 @@ namespace DranoNix.Tests
         private static string FindRoot()
         {
             string d = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(d, "001_DranoNix"))) { d = Path.GetDirectoryName(d.TrimEnd('/')); }
+            while (!Directory.Exists(Path.Combine(d, "DranoNix"))) { d = Path.GetDirectoryName(d.TrimEnd('/')); }
             return d;
         }
 
