@@ -250,7 +250,7 @@ namespace DranoNix {
             Set(f, "pc", Environment.MachineName); Set(f, "pcIps", PcIps());
             try { Set(f, "windowsAccount", System.Security.Principal.WindowsIdentity.GetCurrent().Name); }
             catch { Set(f, "windowsAccount", Environment.UserDomainName + "\\" + Environment.UserName); }
-            Set(f, "appVersion", "2.3.0");
+            Set(f, "appVersion", DranoNix.Build.Version);
             Set(f, "edition", ls.Edition); Set(f, "licensedTo", ls.LicensedTo);
             // Inbound facts are applied last, so they overwrite any earlier key with the same
             // name.

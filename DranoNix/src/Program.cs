@@ -38,7 +38,7 @@ namespace DranoNix
             try
             {
                 Console.ForegroundColor = ConsoleColor.Cyan;
-                Console.WriteLine("WO Mailer 2.3.0 - " + title);
+                Console.WriteLine("WO Mailer " + Build.Version + " - " + title);
                 Console.ForegroundColor = ConsoleColor.Gray;
                 Console.WriteLine();
             }
@@ -111,7 +111,7 @@ namespace DranoNix
                         {
                             string json = License.StatusJson(DataDir(Arg(args, "--data"))); Console.WriteLine(json); return 0;
                         }
-                    case "version": Console.WriteLine("2.3.0 (2026-10-31)"); return 0;
+                    case "version": Console.WriteLine(Build.Version + " (" + Build.Date + ")"); return 0;
                     case "process":
                         {
                             // The interactive way to read pending e-mails without the service: one
@@ -174,14 +174,14 @@ namespace DranoNix
                                 Arg(args, "--user") ?? string.Empty, Arg(args, "--pass-file"), outf);
                         }
                     case "test-graph": { return Tools.TestGraph(Arg(args, "--tenant") ?? string.Empty, Arg(args, "--client") ?? string.Empty, Arg(args, "--pass-file"), Arg(args, "--out")); }
-                    case "make-cert": { return Tools.MakeCert(Arg(args, "--out"), "DranoNixReceiver"); }
+                    case "make-cert": { return Tools.MakeCert(Arg(args, "--out"), Build.ServiceName); }
                     case "grant-data":
                         {
                             string data = DataDir(Arg(args, "--data"));
-                            Tools.GrantData(data, "DranoNixReceiver");
+                            Tools.GrantData(data, Build.ServiceName);
                             return 0;
                         }
-                    case "service-sid": { Console.WriteLine(Tools.ServiceSid("DranoNixReceiver")); return 0; }
+                    case "service-sid": { Console.WriteLine(Tools.ServiceSid(Build.ServiceName)); return 0; }
                     case "ledger-add":
                         {
                             string data = DataDir(Arg(args, "--data"));

@@ -152,7 +152,7 @@ namespace DranoNix
                 listener = new TcpListener(addr, port);
                 listener.Start(50);
                 state = "Running";
-                Log("INFO", "Receiver started on port " + port + " (" + addr + "), version 2.3.0");
+                Log("INFO", "Receiver started on port " + port + " (" + addr + "), version " + Build.Version);
             }
             catch (SocketException se)
             {
@@ -222,7 +222,7 @@ namespace DranoNix
                     "[Receiver]",
                     "State=" + state,
                     "Port=" + port,
-                    "Version=2.3.0",
+                    "Version=" + Build.Version,
                     "Updated=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                     "Received=" + Interlocked.Read(ref received),
                     "LastAt=" + lastAt,
@@ -590,7 +590,7 @@ namespace DranoNix
         private Receiver rx;
         public ReceiverService()
         {
-            ServiceName = "DranoNixReceiver";
+            ServiceName = Build.ServiceName;
             CanStop = true; CanShutdown = true; AutoLog = false;
         }
         protected override void OnStart(string[] args)
