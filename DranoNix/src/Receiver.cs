@@ -428,7 +428,7 @@ namespace DranoNix
             try
             {
                 // turn the body into text (lossless 8-bit) so we can add a Received: line
-                string text = Encoding.GetEncoding(28591).GetString(body);
+                string text = Mime.Latin1.GetString(body);
                 int split = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
                 string head = split >= 0 ? text.Substring(0, split) : text;
                 var sb = new StringBuilder();
@@ -444,7 +444,7 @@ namespace DranoNix
                     sb.Append("Date: " + DateTime.Now.ToString("ddd, dd MMM yyyy HH:mm:ss ", CultureInfo.InvariantCulture) + DateTimeOffset.Now.ToString("zzz").Replace(":", string.Empty) + "\r\n");
                 if (split < 0) text = text + "\r\n";
 
-                byte[] full = Encoding.GetEncoding(28591).GetBytes(sb.ToString() + text);
+                byte[] full = Mime.Latin1.GetBytes(sb.ToString() + text);
                 string qName = DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + RandomDigits(6) + ".eml";
                 string qPath = Path.Combine(dataDir, "Queue", qName);
                 File.WriteAllBytes(qPath + ".part", full);
@@ -561,7 +561,7 @@ namespace DranoNix
         {
             bool o;
             byte[] b = ReadRawLine(max, out o);
-            return b == null ? null : Encoding.GetEncoding(28591).GetString(b);
+            return b == null ? null : Mime.Latin1.GetString(b);
         }
 
         // message data up to the "." line, dot-unstuffed. tooBig if it grew past the limit.
