@@ -39,7 +39,7 @@ namespace DranoNix {
             if (f == null || v == null) return;
             // Runs of CR/LF collapse to a single space; non-string values are stored unchanged.
             // Null map or value is a no-op.
-            if (v is string) { string s = Regex.Replace((string)v, @"[\r\n]+", " ").Trim(); f[k] = s; } else f[k] = v;
+            if (v is string) f[k] = Regex.Replace((string)v, @"[\r\n]+", " ").Trim(); else f[k] = v;
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace DranoNix
         public static string DataDir(string over)
         {
             if (!string.IsNullOrEmpty(over)) { return over; }
-            return Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WO Mailer");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WO Mailer");
         }
 
         private static void Interactive(string title)
@@ -71,7 +71,7 @@ namespace DranoNix
                 {
                     // With no command the process runs as a Windows service; anything else is a
                     // command-line run.
-                    case "": { System.ServiceProcess.ServiceBase.Run(new ReceiverService()); return 0; }
+                    case "": { ServiceBase.Run(new ReceiverService()); return 0; }
                     case "console":
                         {
                             ConsoleMode = true;

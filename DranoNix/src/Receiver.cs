@@ -123,7 +123,7 @@ namespace DranoNix
             }
             IPAddress ip;
             if (!IPAddress.TryParse(addr, out ip) || ip.AddressFamily != AddressFamily.InterNetwork) return null;
-            uint mask = bits == 0 ? 0 : (uint)(0xFFFFFFFFu << (32 - bits));
+            uint mask = bits == 0 ? 0 : 0xFFFFFFFFu << (32 - bits);
             return Tuple.Create(ToUInt(ip) & mask, mask);
         }
 
@@ -480,7 +480,7 @@ namespace DranoNix
         static readonly Random rnd = new Random();
         static string RandomDigits(int n)
         {
-            lock (rnd) { int v = rnd.Next((int)Math.Pow(10, n - 1), (int)Math.Pow(10, n) - 1); return v.ToString(); }
+            lock (rnd) { return rnd.Next((int)Math.Pow(10, n - 1), (int)Math.Pow(10, n) - 1).ToString(); }
         }
 
         void StartEngine(string emlPath)

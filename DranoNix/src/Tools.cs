@@ -424,13 +424,13 @@ namespace DranoNix
 
         private static void SendRaw(int port, string from, string body, bool oldStyle, bool tls)
         {
-            using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+            using (TcpClient client = new TcpClient("127.0.0.1", port))
             {
-                System.IO.Stream st = client.GetStream();
+                Stream st = client.GetStream();
                 // The 20-second timeout stops a silent receiver from hanging the test.
                 client.ReceiveTimeout = 20000;
-                Func<System.IO.StreamReader> rdr = delegate { return new System.IO.StreamReader(st, Encoding.ASCII); };
-                System.IO.StreamReader rd = rdr();
+                Func<StreamReader> rdr = delegate { return new StreamReader(st, Encoding.ASCII); };
+                StreamReader rd = rdr();
                 string broken = oldStyle ? "\n" : "\r\n";
                 Action<string> send = delegate(string x) { byte[] b = Encoding.ASCII.GetBytes(x); st.Write(b, 0, b.Length); st.Flush(); };
                 Action<string> expect = delegate(string code)

@@ -179,7 +179,6 @@ namespace DranoNix
                 soft = Await(opSoft, "Reading the picture");
 
                 engineStatics = Factory("Windows.Media.Ocr.OcrEngine", IID_IOcrEngineStatics);
-                IntPtr engineFinal = IntPtr.Zero;
                 // English US first; user profile languages only if that fails.
                 {
                     IntPtr langStatics = IntPtr.Zero, lang = IntPtr.Zero, tag = IntPtr.Zero;
@@ -193,28 +192,23 @@ namespace DranoNix
                         if (h >= 0 && lang != IntPtr.Zero)
                         {
                             // TryCreateFromLanguage
-                            IntPtr tmp;
                             // TryCreateFromLanguage hands back a null engine, not an error, when
                             // that language pack is missing.
-                            Slot<PtrToPtrFn>(engineStatics, 9)(engineStatics, lang, out tmp);
-                            engineFinal = tmp;
+                            Slot<PtrToPtrFn>(engineStatics, 9)(engineStatics, lang, out engine);
                         }
                     }
                     catch { }
                     finally { if (tag != IntPtr.Zero) WindowsDeleteString(tag); Rel(lang); Rel(langStatics); }
                 }
-                if (engineFinal == IntPtr.Zero)
+                if (engine == IntPtr.Zero)
                 {
                     // TryCreateFromUserProfileLanguages
-                    IntPtr tmp;
-                    Slot<GetPtrFn>(engineStatics, 10)(engineStatics, out tmp);
-                    engineFinal = tmp;
+                    Slot<GetPtrFn>(engineStatics, 10)(engineStatics, out engine);
                 }
                 // Both attempts give a null engine only when no usable OCR language is installed,
                 // so the message points to the setting that adds English.
-                if (engineFinal == IntPtr.Zero)
+                if (engine == IntPtr.Zero)
                     throw new Exception("Windows OCR is not available (the English OCR language component is missing: Settings > Time & language > Language > English > Options).");
-                engine = engineFinal;
 
                 Check(Slot<PtrToPtrFn>(engine, 6)(engine, soft, out opOcr), "OcrEngine.RecognizeAsync");
                 ocrRes = Await(opOcr, "Reading the text");
