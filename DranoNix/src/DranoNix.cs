@@ -353,12 +353,12 @@ namespace DranoNix
             bool isPic = Regex.IsMatch(ct, @"^\s*image/", RegexOptions.IgnoreCase)
                       || Regex.IsMatch(name, @"\.(png|jpe?g|bmp|gif|tiff?)$", RegexOptions.IgnoreCase);
             if (!isPic) return;
-            string enc8 = p.Hdr("content-transfer-encoding").Trim().ToLowerInvariant();
+            string enc = p.Hdr("content-transfer-encoding").Trim().ToLowerInvariant();
             try
             {
                 // Line breaks and any other non-base64 characters are removed before decoding. An
                 // undecodable part is logged and skipped, and the other pictures are kept.
-                byte[] b = enc8 == "base64" ? Convert.FromBase64String(Regex.Replace(p.Body, @"[^A-Za-z0-9+/=]", ""))
+                byte[] b = enc == "base64" ? Convert.FromBase64String(Regex.Replace(p.Body, @"[^A-Za-z0-9+/=]", ""))
                                             : Latin1.GetBytes(p.Body);
                 outp.Add(new Picture { Name = name, ContentType = ct, Bytes = b });
             }

@@ -129,11 +129,11 @@ namespace DranoNix
                             e.RemoveOld();
                             try
                             {
-                                Ini s0 = Ini.Load(Path.Combine(data, "settings.ini"));
+                                Ini settings = Ini.Load(Path.Combine(data, "settings.ini"));
                                 // The read check runs here only for the graph send method combined
                                 // with hmailserver receiving; any failure reading settings is
                                 // ignored so processing still returns 0.
-                                if (s0.Get("Mail", "SendMethod", string.Empty) == "graph" && s0.Get("Mail", "ReceiveMode", string.Empty) == "hmailserver") { ReadCheck.Run(data, false, null); }
+                                if (settings.Get("Mail", "SendMethod", string.Empty) == "graph" && settings.Get("Mail", "ReceiveMode", string.Empty) == "hmailserver") { ReadCheck.Run(data, false, null); }
                             }
                             catch { }
                             return 0;

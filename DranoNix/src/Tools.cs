@@ -431,7 +431,7 @@ namespace DranoNix
                 client.ReceiveTimeout = 20000;
                 Func<StreamReader> rdr = delegate { return new StreamReader(st, Encoding.ASCII); };
                 StreamReader rd = rdr();
-                string broken = oldStyle ? "\n" : "\r\n";
+                string lineEnd = oldStyle ? "\n" : "\r\n";
                 Action<string> send = delegate(string x) { byte[] b = Encoding.ASCII.GetBytes(x); st.Write(b, 0, b.Length); st.Flush(); };
                 Action<string> expect = delegate(string code)
                 {
@@ -440,11 +440,11 @@ namespace DranoNix
                     if (l == null || !l.StartsWith(code)) throw new Exception("receiver answered: " + l);
                 };
                 expect("220");
-                send((oldStyle ? "HELO testpanel" : "EHLO testpanel") + broken);
+                send((oldStyle ? "HELO testpanel" : "EHLO testpanel") + lineEnd);
                 expect("250");
                 if (tls)
                 {
-                    send("STARTTLS" + broken);
+                    send("STARTTLS" + lineEnd);
                     expect("220");
                     System.Net.Security.SslStream ssl = new System.Net.Security.SslStream(st, false,
                         delegate { return true; });
@@ -454,23 +454,23 @@ namespace DranoNix
                     // After the TLS handshake, reading must continue through the encrypted stream,
                     // and EHLO is sent again as the protocol requires.
                     rd = rdr();
-                    send("EHLO testpanel" + broken);
+                    send("EHLO testpanel" + lineEnd);
                     expect("250");
                 }
-                send("MAIL FROM:<" + from + ">" + broken);
+                send("MAIL FROM:<" + from + ">" + lineEnd);
                 expect("250");
-                send("RCPT TO:<wo-mailer@plant.local>" + broken);
+                send("RCPT TO:<wo-mailer@plant.local>" + lineEnd);
                 expect("250");
-                send("DATA" + broken);
+                send("DATA" + lineEnd);
                 expect("354");
                 // Dot-stuffing: a line starting with a dot is sent as "..", so it is not taken for
                 // the end of the data. The text-only test includes such a line on purpose.
                 string data = Regex.Replace(body, "(?m)^\\.", "..");
                 // The old-style test sends bare line feeds, as older panels do.
                 if (oldStyle) data = data.Replace("\r\n", "\n");
-                send(data + "." + broken);
+                send(data + "." + lineEnd);
                 expect("250");
-                send("QUIT" + broken);
+                send("QUIT" + lineEnd);
             }
         }
 
